@@ -344,7 +344,7 @@ namespace DiamondHotbar
         {
             Config.SettingChanged -= OnSettingChanged;
             DiamondHud.Destroy_();
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(_harmony.Id);
             Controller = null; if (Instance == this) Instance = null;
         }
     }
