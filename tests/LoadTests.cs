@@ -14,7 +14,7 @@ public class LoadTests : Session
         Assert.Contains("[Info   :Diamond HUD] Diamond HUD 1.1.5 loaded.", Log);
 
         // every setting under its section, each with its description line
-        var lines = File.ReadAllLines(Path.Combine(Dir, "modmaker.diamondhud.cfg"));
+        var lines = File.ReadAllLines(Path.Combine(CfgDir, "modmaker.diamondhud.cfg"));
         string section = null;
         var settings = lines.Select((l, i) => (l, i)).Where(x => { if (x.l.StartsWith("[")) section = x.l; return x.l.Contains(" = ") && !x.l.StartsWith("#"); })
             .Select(x => (section, key: x.l.Split(" = ")[0], desc: lines[x.i - 1])).ToList();
@@ -40,7 +40,7 @@ public class LoadTests : Session
         // a value outside the acceptable list is not taken
         Plugin.GamepadLayout.Value = "Diagonal";
         Assert.Equal("Alt1", Plugin.GamepadLayout.Value);
-        Assert.Contains("Layout = Alt1", File.ReadAllLines(Path.Combine(Dir, "modmaker.diamondhud.cfg")));
+        Assert.Contains("Layout = Alt1", File.ReadAllLines(Path.Combine(CfgDir, "modmaker.diamondhud.cfg")));
 
         // Auto follows the game's own layout
         ZInput.InputLayout = InputLayout.Alternative1;

@@ -21,7 +21,7 @@ public abstract class Session : IDisposable
     static readonly TextWriter Stdout = Console.Out;
     StringWriter _log;
     protected Player P;
-    protected string Dir;
+    protected string CfgDir;
     protected string Log => _log.ToString();
     protected static DiamondController Ctl => Plugin.Controller;
 
@@ -81,9 +81,9 @@ public abstract class Session : IDisposable
     protected void Start(string cfg = null, InputLayout layout = InputLayout.Default, long id = 1001)
     {
         Engine.Unload();
-        Dir = Directory.CreateTempSubdirectory("diamondhud").FullName;
-        Paths.ConfigPath = Dir;
-        if (cfg != null) File.WriteAllText(Path.Combine(Dir, "modmaker.diamondhud.cfg"), cfg);
+        CfgDir = Directory.CreateTempSubdirectory("diamondhud").FullName;
+        Paths.ConfigPath = CfgDir;
+        if (cfg != null) File.WriteAllText(Path.Combine(CfgDir, "modmaker.diamondhud.cfg"), cfg);
         Console.SetOut(_log = new StringWriter());
         ZInput.InputLayout = layout;
         ZInput.m_gamepadActive = true;
