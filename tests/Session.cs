@@ -102,7 +102,7 @@ public abstract class Session : IDisposable
         P = new GameObject("Player", typeof(Player), typeof(PlayerController)).GetComponent<Player>();
         P.SetLocalPlayer();
         P.SetPlayerID(id, "Ragnhild");
-        Frames(1);
+        Seconds(0.6f);   // the widget waits half a second between looks for the hotbar
     }
 
     public void Dispose()
