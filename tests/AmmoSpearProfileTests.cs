@@ -80,10 +80,18 @@ public class AmmoSpearProfileTests : Session
         Assert.Equal((2, 0), (spear.m_gridPos.x, spear.m_gridPos.y));
         Assert.Equal((0, 0), (stone.m_gridPos.x, stone.m_gridPos.y));
         Assert.Same(spear, P.GetRightItem());
-        Give("SpearFlint", 5, 2);
+        var extra = Give("SpearFlint", 5, 2);
         Frames(1);
         Assert.Equal(2, Ctl.SpearPool(P, spear));
         Assert.Equal("2", Part<TMPro.TMP_Text>("Left", "SpearPool").text);
+
+        P.GetInventory().RemoveItem(extra);
+        Throw(P);
+        var sword = Give("SwordIron", 2, 0);    // something the diamond shows is not swapped out
+        P.GetInventory().AddItem(spear);
+        Frames(2);
+        Assert.Same(sword, P.GetInventory().GetItemAt(2, 0));
+        Assert.True(P.GetInventory().ContainsItem(spear));
     }
 
     [Fact]

@@ -198,6 +198,12 @@ public class DiamondTests : Session
         Assert.Equal(new[] { ooze, fire }, Slot(Dir.Right));   // stackable and self-consuming
         Plugin.SpearExcludeNames.Value = "";
         Assert.Equal(new[] { chitin, spear }, Slot(Dir.Left));
+        var cultivator = Give("Cultivator", 6, 0);   // a build tool is a tool while BuildToolsInToolSlot
+        Assert.Contains(cultivator, Slot(Dir.Down));
+        Plugin.BuildToolsInToolSlot.Value = false;
+        Assert.DoesNotContain(cultivator, Slot(Dir.Down));
+        Assert.Contains(cultivator, Slot(Dir.Up));
+        P.GetInventory().RemoveItem(cultivator);
 
         // an empty category leaves its slot empty, and a press there does nothing
         P.GetInventory().RemoveItem(spear);

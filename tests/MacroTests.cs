@@ -8,14 +8,6 @@ namespace DiamondHud.Tests;
 // The guard-held combos and the other macros, per layout preset.
 public class MacroTests : Session
 {
-    static void Guarded(string button)
-    {
-        ZInput.Press("JoyBlock");
-        Tap(button);
-        ZInput.Release("JoyBlock");
-        Frames(1);
-    }
-
     string Profile => File.Exists(Path.Combine(CfgDir, "zalvoza.diamondhud.profile.1001.cfg")) ? File.ReadAllText(Path.Combine(CfgDir, "zalvoza.diamondhud.profile.1001.cfg")) : "";
 
     [Fact]

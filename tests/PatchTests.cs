@@ -10,14 +10,6 @@ namespace DiamondHud.Tests;
 // The Harmony patches on the game's own methods, driven the way the game drives them.
 public class PatchTests : Session
 {
-    static void Guarded(string button)
-    {
-        ZInput.Press("JoyBlock");
-        Tap(button);
-        ZInput.Release("JoyBlock");
-        Frames(1);
-    }
-
     bool HasPower => P.m_statusEffects.Any(se => se.m_name == "GP_Eikthyr");
 
     [Fact]

@@ -42,6 +42,7 @@ public abstract class Session : IDisposable
         ["Battleaxe"] = Def("$item_battleaxe", Type.TwoHandedWeapon, Skill.Axes),
         ["PickaxeIron"] = Def("$item_pickaxe_iron", Type.TwoHandedWeapon, Skill.Pickaxes),
         ["Hammer"] = Def("$item_hammer", Type.Tool),
+        ["Cultivator"] = Def("$item_cultivator", Type.OneHandedWeapon),
         ["FishingRod"] = Def("$item_fishingrod", Type.TwoHandedWeapon, ammo: "bait"),
         ["FishingBait"] = Def("$item_fishingbait", Type.Ammo, stack: 100, ammo: "bait", equip: 0.3f),
         ["Bow"] = Def("$item_bow", Type.Bow, Skill.Bows, ammo: "arrow"),
@@ -73,7 +74,7 @@ public abstract class Session : IDisposable
         Kinds["SwordIron"].m_useDurability = Kinds["Torch"].m_useDurability = true;
         Kinds["SwordIron"].m_maxQuality = 4;
         Kinds["PickaxeIron"].m_damages.m_pickaxe = 30f;
-        Kinds["Hammer"].m_buildPieces = new PieceTable();
+        Kinds["Hammer"].m_buildPieces = Kinds["Cultivator"].m_buildPieces = new PieceTable();
         Kinds["BeltStrength"].m_equipStatusEffect = new StatusEffect { m_name = "$se_belt_name" };
         Kinds["Wishbone"].m_equipStatusEffect = new StatusEffect { m_name = "$se_wishbone_name" };
     }
@@ -132,6 +133,13 @@ public abstract class Session : IDisposable
         foreach (var b in buttons) ZInput.Press(b);
         Frames(1);
         foreach (var b in buttons) ZInput.Release(b);
+        Frames(1);
+    }
+    protected static void Guarded(string button)
+    {
+        ZInput.Press("JoyBlock");
+        Tap(button);
+        ZInput.Release("JoyBlock");
         Frames(1);
     }
     protected static void Hold(string button, float seconds)
