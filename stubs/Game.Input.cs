@@ -46,8 +46,6 @@ public class ZInput
 
     public static void Press(string name) => s_pending.Add((name, true));
     public static void Release(string name) => s_pending.Add((name, false));
-    public static void Press(KeyCode key) => Press(key.ToString());
-    public static void Release(KeyCode key) => Release(key.ToString());
 
     static void NextFrame()
     {

@@ -15,7 +15,7 @@ public struct Vector2i
 
 public class Skills
 {
-    public enum SkillType { None, Swords, Knives, Clubs, Polearms, Spears, Blocking, Axes, Bows, ElementalMagic, BloodMagic, Pickaxes, Crossbows, Fishing, Cooking }
+    public enum SkillType { None, Swords, Clubs, Spears, Blocking, Axes, Bows, ElementalMagic, BloodMagic, Pickaxes, Crossbows, Fishing, Cooking }
 }
 
 public class StatusEffect

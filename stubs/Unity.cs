@@ -94,7 +94,6 @@ namespace UnityEngine
             foreach (var type in components)
                 if (!typeof(Transform).IsAssignableFrom(type)) AddComponent(type);
         }
-        public GameObject() : this("New Game Object") { }
 
         public Transform transform => (Transform)m_components[0];
         public GameObject gameObject => this;
@@ -235,7 +234,6 @@ namespace UnityEngine
         public static Vector2 one => new Vector2(1f, 1f);
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-        public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
         public static bool operator ==(Vector2 a, Vector2 b) => a.x == b.x && a.y == b.y;
         public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
         public static Vector2 Scale(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);

@@ -110,6 +110,7 @@ public abstract class Session : IDisposable
     {
         Engine.Unload();
         Console.SetOut(Stdout);
+        if (CfgDir != null) Directory.Delete(CfgDir, true);
     }
 
     protected static ItemDrop.ItemData Make(string prefab, int stack = 1)
