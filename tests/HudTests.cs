@@ -38,6 +38,7 @@ public class HudTests : Session
         Assert.Same(sword.GetIcon(), Part<Image>("Up", "icon").sprite);
         Assert.Equal(25f, Rect(Widget.Find("SlotUp").Find("durability").Find("bar")).sizeDelta.x);
         Assert.Equal("3", Part<TMP_Text>("Up", "Quality").text);
+        Assert.Equal(FontStyles.Bold, Part<TMP_Text>("Up", "Quality").fontStyle);   // dressed like the inventory's quality text
         Assert.Equal("", Part<TMP_Text>("Up", "amount").text);
         Assert.Equal("5", Part<TMP_Text>("Right", "amount").text);
         Assert.False(On("Right", "Quality"));
