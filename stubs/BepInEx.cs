@@ -45,12 +45,11 @@ namespace BepInEx.Bootstrap
     public static class Chainloader
     {
         // Puts every [BepInPlugin] class of the assembly on one manager GameObject, as BepInEx does.
-        public static List<BaseUnityPlugin> Load(Assembly assembly)
+        public static void Load(Assembly assembly)
         {
             var manager = new GameObject("BepInEx_Manager");
-            return assembly.GetTypes()
-                .Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null)
-                .Select(t => (BaseUnityPlugin)manager.AddComponent(t)).ToList();
+            foreach (var t in assembly.GetTypes())
+                if (typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null) manager.AddComponent(t);
         }
     }
 }
@@ -59,9 +58,9 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
-        public string SourceName { get; }
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
-        void Log(string level, object data) => Console.WriteLine($"[{level,-7}:{SourceName}] {data}");
+        readonly string _sourceName;
+        public ManualLogSource(string sourceName) { _sourceName = sourceName; }
+        void Log(string level, object data) => Console.WriteLine($"[{level,-7}:{_sourceName}] {data}");
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
     }
@@ -83,9 +82,9 @@ namespace BepInEx.Configuration
 
     public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
     {
-        public T[] AcceptableValues { get; }
-        public AcceptableValueList(params T[] acceptableValues) { AcceptableValues = acceptableValues; }
-        public override bool IsValid(object value) => value is T v && AcceptableValues.Contains(v);
+        readonly T[] _acceptableValues;
+        public AcceptableValueList(params T[] acceptableValues) { _acceptableValues = acceptableValues; }
+        public override bool IsValid(object value) => value is T v && _acceptableValues.Contains(v);
     }
 
     public class ConfigDescription
@@ -144,7 +143,7 @@ namespace BepInEx.Configuration
     // already in the file is the one a Bind reads; the file is written again on every change.
     public class ConfigFile
     {
-        public string ConfigFilePath { get; }
+        readonly string _path;
         readonly List<ConfigEntryBase> _entries = new List<ConfigEntryBase>();
         readonly Dictionary<(string, string), string> _inFile = new Dictionary<(string, string), string>();
 
@@ -152,7 +151,7 @@ namespace BepInEx.Configuration
 
         public ConfigFile(string configPath, bool saveOnInit)
         {
-            ConfigFilePath = configPath;
+            _path = configPath;
             if (!System.IO.File.Exists(configPath)) return;
             string section = "";
             foreach (var raw in System.IO.File.ReadAllLines(configPath))
@@ -193,7 +192,7 @@ namespace BepInEx.Configuration
             SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
         }
 
-        public void Save()
+        void Save()
         {
             var sb = new StringBuilder();
             foreach (var group in _entries.GroupBy(e => e.Definition.Section))
@@ -205,8 +204,8 @@ namespace BepInEx.Configuration
                     sb.Append(e.Definition.Key).Append(" = ").AppendLine(e.Text).AppendLine();
                 }
             }
-            Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
-            System.IO.File.WriteAllText(ConfigFilePath, sb.ToString());
+            Directory.CreateDirectory(Path.GetDirectoryName(_path));
+            System.IO.File.WriteAllText(_path, sb.ToString());
         }
     }
 }

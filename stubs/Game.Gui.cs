@@ -176,7 +176,7 @@ public class InventoryGui : MonoBehaviour
     void Update()
     {
         if (Player.m_localPlayer == null) return;
-        if (ZInput.GetButtonDown("Inventory") || ZInput.GetButtonDown("JoyInventory")) m_visible = !m_visible;
+        if (ZInput.GetButtonDown("JoyInventory")) m_visible = !m_visible;
     }
 }
 

@@ -130,39 +130,22 @@ public class Inventory
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.FirstOrDefault(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
     bool Inside(int x, int y) => x >= 0 && y >= 0 && x < m_width && y < m_height;
-    static bool Stacks(ItemDrop.ItemData a, ItemDrop.ItemData b) => a.m_shared.m_name == b.m_shared.m_name && a.m_shared.m_maxStackSize > 1;
 
-    // Tops up stacks of the same kind in grid order, then takes the first free slot.
+    // Takes the first free slot in grid order.
     public bool AddItem(ItemDrop.ItemData item)
     {
-        foreach (var stack in m_inventory.Where(i => Stacks(i, item)).OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x))
-        {
-            int moved = Math.Min(item.m_stack, stack.m_shared.m_maxStackSize - stack.m_stack);
-            stack.m_stack += moved;
-            item.m_stack -= moved;
-            if (item.m_stack == 0) { Changed(); return true; }
-        }
         for (int y = 0; y < m_height; y++)
             for (int x = 0; x < m_width; x++)
                 if (GetItemAt(x, y) == null) return AddItem(item, new Vector2i(x, y));
-        Changed();
         return false;
     }
 
+    // Takes the slot at pos, if it is free.
     public bool AddItem(ItemDrop.ItemData item, Vector2i pos)
     {
-        var at = GetItemAt(pos.x, pos.y);
-        if (at != null)
-        {
-            if (!Stacks(at, item) || at.m_stack + item.m_stack > at.m_shared.m_maxStackSize) return false;
-            at.m_stack += item.m_stack;
-        }
-        else
-        {
-            if (!Inside(pos.x, pos.y)) return false;
-            item.m_gridPos = pos;
-            m_inventory.Add(item);
-        }
+        if (!Inside(pos.x, pos.y) || GetItemAt(pos.x, pos.y) != null) return false;
+        item.m_gridPos = pos;
+        m_inventory.Add(item);
         Changed();
         return true;
     }
@@ -180,36 +163,13 @@ public class Inventory
         else RemoveItem(item);
     }
 
-    // Moves amount of the item into the slot at x, y: an empty slot, or a stack of the same kind with room.
+    // Moves the whole item into the free slot at x, y.
     public bool MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item, int amount, int x, int y)
     {
-        if (!fromInventory.ContainsItem(item) || !Inside(x, y) || amount <= 0) return false;
-        var at = GetItemAt(x, y);
-        if (at == item) return true;
-        amount = Math.Min(amount, item.m_stack);
-        if (at != null)
-        {
-            if (!Stacks(at, item)) return false;
-            amount = Math.Min(amount, at.m_shared.m_maxStackSize - at.m_stack);
-            at.m_stack += amount;
-            item.m_stack -= amount;
-            if (item.m_stack == 0) fromInventory.m_inventory.Remove(item);
-        }
-        else if (amount == item.m_stack)
-        {
-            fromInventory.m_inventory.Remove(item);
-            item.m_gridPos = new Vector2i(x, y);
-            m_inventory.Add(item);
-        }
-        else
-        {
-            item.m_stack -= amount;
-            var part = item.Clone();
-            part.m_stack = amount;
-            part.m_equipped = false;
-            part.m_gridPos = new Vector2i(x, y);
-            m_inventory.Add(part);
-        }
+        if (!fromInventory.ContainsItem(item) || amount != item.m_stack || !Inside(x, y) || GetItemAt(x, y) != null) return false;
+        fromInventory.m_inventory.Remove(item);
+        item.m_gridPos = new Vector2i(x, y);
+        m_inventory.Add(item);
         fromInventory.Changed();
         if (fromInventory != this) Changed();
         return true;

@@ -211,13 +211,13 @@ public class Player : Humanoid
         UpdateActionQueue();
         if (this != m_localPlayer || !TakeInput()) return;
 
-        if (ZInput.GetButtonDown("Use") || ZInput.GetButtonDown("JoyUse")) Pickup(m_hovering);
+        if (ZInput.GetButtonDown("JoyUse")) Pickup(m_hovering);
         if (ZInput.GetButtonDown("Hide") || ZInput.GetButtonDown("JoyHide"))
         {
             if (GetRightItem() != null || GetLeftItem() != null) HideHandItems();
             else ShowHandItems(false, true);
         }
-        if (ZInput.GetButtonDown("GP") || ZInput.GetButtonDown("JoyGP")) StartGuardianPower();
+        if (ZInput.GetButtonDown("JoyGP")) StartGuardianPower();
         if (InPlaceMode() && ZInput.GetButtonDown("JoyBuildMenu")) Hud.instance.m_pieceSelectionVisible = !Hud.instance.m_pieceSelectionVisible;
         for (int i = 1; i <= 8; i++)
             if (ZInput.GetKeyDown(KeyCode.Alpha0 + i)) UseHotbarItem(i);
@@ -320,6 +320,6 @@ public class PlayerController : MonoBehaviour
     {
         var player = GetComponent<Player>();
         if (player != Player.m_localPlayer) return;
-        if (ZInput.GetButtonDown("Crouch") || ZInput.GetButtonDown("JoyCrouch")) player.SetCrouch(!player.IsCrouching());
+        if (ZInput.GetButtonDown("JoyCrouch")) player.SetCrouch(!player.IsCrouching());
     }
 }

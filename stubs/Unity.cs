@@ -26,11 +26,10 @@ namespace UnityEngine
         internal Object Copy() => (Object)MemberwiseClone();
 
         // Copies a GameObject with its children and components; references between them point at the copies.
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
+        public static GameObject Instantiate(GameObject original, Transform parent, bool worldPositionStays)
         {
-            var source = original as GameObject ?? ((Component)(Object)original).gameObject;
             var map = new Dictionary<Object, Object>();
-            var copy = CopyTree(source, map);
+            var copy = CopyTree(original, map);
             foreach (var c in map.Values.ToList())
                 for (var t = c.GetType(); t != typeof(Object); t = t.BaseType)
                     foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
@@ -38,7 +37,7 @@ namespace UnityEngine
                             f.SetValue(c, mapped);
             copy.transform.m_parent = null;
             copy.transform.SetParent(parent, worldPositionStays);
-            return original is GameObject ? (T)(Object)copy : (T)map[original];
+            return copy;
         }
 
         static GameObject CopyTree(GameObject source, Dictionary<Object, Object> map)
@@ -96,7 +95,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)m_components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => m_active;
         public bool activeInHierarchy => m_active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) => m_active = value;
@@ -273,7 +271,6 @@ namespace UnityEngine
             t = Mathf.Clamp01(t);
             return new Color(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
         }
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
     }
 
     public static class ColorUtility
