@@ -7,8 +7,6 @@ namespace DiamondHud.Tests;
 
 public class AmmoSpearProfileTests : Session
 {
-    string ProfilePath(long id, string kind = "profile") => Path.Combine(CfgDir, $"zalvoza.diamondhud.{kind}.{id}.cfg");
-
     void Throw(Humanoid who)
     {
         Frames(1);

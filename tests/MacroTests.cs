@@ -8,7 +8,7 @@ namespace DiamondHud.Tests;
 // The guard-held combos and the other macros, per layout preset.
 public class MacroTests : Session
 {
-    string Profile => File.Exists(Path.Combine(CfgDir, "zalvoza.diamondhud.profile.1001.cfg")) ? File.ReadAllText(Path.Combine(CfgDir, "zalvoza.diamondhud.profile.1001.cfg")) : "";
+    string Profile => File.Exists(ProfilePath()) ? File.ReadAllText(ProfilePath()) : "";
 
     [Fact]
     public void Shield_hand_draws_and_frees_the_shield_and_learns_pairings()

@@ -120,7 +120,7 @@ public class PatchTests : Session
         other.GetInventory().AddItem(theirs);
         other.EquipItem(theirs);
         other.SetHealth(0f);
-        var profile = Path.Combine(CfgDir, "zalvoza.diamondhud.profile.1001.cfg");
+        var profile = ProfilePath();
         Assert.False(File.Exists(profile));
         P.EquipItem(Give("HelmetBronze", 0, 1));
         P.SetHealth(0f);

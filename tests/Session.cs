@@ -151,6 +151,7 @@ public abstract class Session : IDisposable
         Frames(1);
     }
     protected ItemDrop.ItemData Shown(Dir dir) => Ctl.Display(P, dir).Item;
+    protected string ProfilePath(long id = 1001, string kind = "profile") => Path.Combine(CfgDir, $"zalvoza.diamondhud.{kind}.{id}.cfg");
     protected static Transform Widget => Hud.instance.m_rootObject.transform.Find("DiamondHotbar");
     protected static T Part<T>(string slot, string child) where T : Component => Widget.Find("Slot" + slot).Find(child).GetComponent<T>();
 }
