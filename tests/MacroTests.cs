@@ -92,6 +92,18 @@ public class MacroTests : Session
         Frames(2);
         Assert.True(bronze.m_equipped);
         Assert.False(circlet.m_equipped);
+
+        P.GetInventory().RemoveItem(circlet);
+        var lantern = Give("Lantern", 3, 1);   // a light by TorchNames
+        Hold("JoyDPadLeft", 1.2f);
+        Seconds(1f);
+        Assert.True(torch.m_equipped);
+        Hold("JoyDPadLeft", 1.2f);   // the press half steps to the lantern; the hold puts the light out
+        Assert.False(torch.m_equipped || lantern.m_equipped);
+        Hold("JoyDPadLeft", 1.2f);   // and the same light comes back
+        Seconds(1f);
+        Assert.True(torch.m_equipped);
+        Assert.False(lantern.m_equipped);
     }
 
     [Fact]
@@ -122,7 +134,8 @@ public class MacroTests : Session
         Assert.False(chest.m_equipped);
         ZInput.Release("JoyBlock"); ZInput.Release("JoyLBumper");
         Seconds(0.2f);
-        Assert.True(chest.m_equipped && cape.m_equipped && wishbone.m_equipped);
+        Assert.True(chest.m_equipped && cape.m_equipped && belt.m_equipped);   // the belt settles the utility slot
+        Assert.False(wishbone.m_equipped);
         Assert.False(legs.m_equipped);
         P.GetInventory().AddItem(legs);
         Guarded("JoyLBumper");
@@ -187,6 +200,12 @@ public class MacroTests : Session
         Assert.Empty(P.m_messages);
         Assert.False(P.IsCrouching());   // L3's crouch put back
         Seconds(2f);
+        ZInput.Press("JoyLStick"); Frames(3);   // L3 lands first, as a person presses both sticks
+        ZInput.Press("JoyRStick"); Frames(1);
+        ZInput.Release("JoyLStick"); ZInput.Release("JoyRStick"); Frames(1);
+        Assert.Equal(2, P.m_statusEffects.FindAll(se => se.m_name == "GP_Eikthyr").Count);
+        Assert.False(P.IsCrouching());
+        Seconds(2f);
 
         Plugin.ClassicGuardianPowerCombo.Value = false;
         Tap("JoyLStick", "JoyRStick");
@@ -194,7 +213,7 @@ public class MacroTests : Session
         ZInput.InputLayout = InputLayout.Alternative1;
         ZInput.UpdateGamepadInputLayout();
         Tap("JoyLStick", "JoyRStick");
-        Assert.Single(P.m_statusEffects, se => se.m_name == "GP_Eikthyr");
+        Assert.Equal(2, P.m_statusEffects.FindAll(se => se.m_name == "GP_Eikthyr").Count);
     }
 
     [Fact]

@@ -118,6 +118,7 @@ public class DiamondController
 
         // The slot index when the press began, restored when the press turns into a hold.
         public int UndoIndex;
+        public int UndoTorch;
     }
 
     // Per-D-pad-direction hold trackers.
@@ -366,6 +367,7 @@ public class DiamondController
                 hold.Since = Time.unscaledTime;
                 hold.Fired = false;
                 hold.UndoIndex = _index.TryGetValue(pair.Key, out var idx) ? idx : 0;
+                hold.UndoTorch = _torchIndex;
             }
             hold.Held = down;
         }
@@ -373,7 +375,8 @@ public class DiamondController
         if (!(ZInput.GetButton("JoyLStick") && ZInput.GetButton("JoyRStick")))
         {
             _gpHeld = false;
-            _crouchWas = player != null && Priv.CrouchToggled(player);
+            if (!ZInput.GetButton("JoyLStick") && !ZInput.GetButton("JoyRStick"))
+                _crouchWas = player != null && Priv.CrouchToggled(player);
         }
     }
 
@@ -422,6 +425,7 @@ public class DiamondController
                 return;
             case Dir.Left:
                 _index[Dir.Left] = hold.UndoIndex;
+                _torchIndex = hold.UndoTorch;
                 ToggleTorch(player);
                 return;
             case Dir.Right:
@@ -955,15 +959,17 @@ public class DiamondController
     private void RestoreGear(Player player)
     {
         CancelScheduledEquip();
+        ItemDrop.ItemData belt = null;
         if (Plugin.AutoMegingjord.Value && player.IsEncumbered())
         {
-            var belt = Categories.FindMegingjord(player);
+            belt = Categories.FindMegingjord(player);
             if (belt != null && !belt.m_equipped)
                 Priv.QueueEquipAction(player, belt);
         }
         foreach (var slot in GearSlots)
         {
             if (!_deathGear.TryGetValue(slot, out var name) || Worn(player, slot) != null) continue;
+            if (slot == "utility" && belt != null) continue;
             var item = FindByName(player, name);
             if (item != null && !item.m_equipped && !player.IsEquipActionQueued(item))
                 Priv.QueueEquipAction(player, item);
