@@ -47,6 +47,11 @@ public class MacroTests : Session
         Assert.Same(wood, P.GetLeftItem());
 
         P.UnequipItem(mace); P.UnequipItem(wood);
+        Plugin.AutoShieldWeapon.Value = false;   // off, with nothing drawn that can carry one: both hands stay empty
+        Guarded("JoyButtonX");
+        Seconds(1f);
+        Assert.Null(P.GetRightItem());
+        Assert.Null(P.GetLeftItem());
         P.GetInventory().RemoveItem(wood);
         P.GetInventory().RemoveItem(buckler);
         Guarded("JoyButtonX");   // no shield on the hotbar: the first hotbar weapon
@@ -104,6 +109,16 @@ public class MacroTests : Session
         Seconds(1f);
         Assert.True(torch.m_equipped);
         Assert.False(lantern.m_equipped);
+
+        Guarded("JoyButtonA");   // out; then a bow with no one-handed weapon on the bar comes back too
+        P.GetInventory().RemoveItem(sword);
+        var bow = Give("Bow", 4, 0);
+        P.EquipItem(bow);
+        Guarded("JoyButtonA");
+        Assert.Same(torch, P.GetRightItem());
+        Guarded("JoyButtonA");
+        Frames(2);
+        Assert.Same(bow, P.GetLeftItem());
     }
 
     [Fact]

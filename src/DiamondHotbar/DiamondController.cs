@@ -840,10 +840,10 @@ public class DiamondController
 
         var right = Priv.RightItem(player);
         var left = Priv.LeftItem(player);
-        _preTorchMainHand = right;
+        var mainHand = right ?? (left != null && Categories.IsWeapon(left) ? left : null);
+        _preTorchMainHand = mainHand;
         _preTorchShield = null;
 
-        var mainHand = right ?? (left != null && Categories.IsWeapon(left) ? left : null);
         if (!PairableWeapon(mainHand))
         {
             var oneHanded = FirstHotbarOneHanded(player);
@@ -1122,7 +1122,7 @@ public class DiamondController
         if (weapon == null)
         {
             weapon = Plugin.AutoShieldWeapon.Value ? PairableOrNull(Info(player, Dir.Up).Item) : null;
-            if (weapon == null)
+            if (weapon == null && Plugin.AutoShieldWeapon.Value)
                 weapon = FirstHotbarOneHanded(player);
         }
         if (weapon == null) return;
