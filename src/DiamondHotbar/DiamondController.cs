@@ -850,7 +850,6 @@ public class DiamondController
             if (oneHanded != null && !oneHanded.m_equipped)
             {
                 Priv.QueueEquipAction(player, oneHanded);
-                _preTorchMainHand = mainHand;
             }
         }
         else
