@@ -103,7 +103,7 @@ namespace DiamondHotbar
             Instance.Build(bar.m_elementPrefab);
         }
 
-        public static void Destroy_()
+        public static void DestroyInstance()
         {
             if (Instance == null) return;
             Instance.ReleaseGuardianPower();   // first, while everything it needs still exists

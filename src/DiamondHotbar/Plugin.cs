@@ -313,7 +313,7 @@ namespace DiamondHotbar
             }
 
             bool inGame = Hud.instance != null;
-            if (!inGame) { _vanillaBar = null; DiamondHud.Destroy_(); return; }
+            if (!inGame) { _vanillaBar = null; DiamondHud.DestroyInstance(); return; }
 
             DiamondHud.Ensure(Controller);
 
@@ -343,7 +343,7 @@ namespace DiamondHotbar
         void OnDestroy()
         {
             Config.SettingChanged -= OnSettingChanged;
-            DiamondHud.Destroy_();
+            DiamondHud.DestroyInstance();
             _harmony?.UnpatchAll(_harmony.Id);
             Controller = null; if (Instance == this) Instance = null;
         }
