@@ -14,13 +14,13 @@ namespace DiamondHotbar
         const string DeathPrefix = "death.";
         const string SpearPrefix = "spear.";
 
-        static string Dir => BepInEx.Paths.ConfigPath;
+        static string Folder => BepInEx.Paths.ConfigPath;
 
         static string PathFor(Player player, string kind)
         {
             long id = player.GetPlayerID();
             if (id == 0) return null; // not logged in yet - try again on load/save
-            return System.IO.Path.Combine(Dir, string.Format("{0}.{1}.{2}.cfg", "zalvoza.diamondhud", kind, id));
+            return System.IO.Path.Combine(Folder, string.Format("{0}.{1}.{2}.cfg", "zalvoza.diamondhud", kind, id));
         }
 
         static bool Safe(string s) => !string.IsNullOrEmpty(s) && s.IndexOf('=') < 0 && s.IndexOf('\n') < 0 && s.IndexOf('\r') < 0;
