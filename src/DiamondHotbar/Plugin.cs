@@ -206,7 +206,7 @@ namespace DiamondHotbar
             Controller = new DiamondController(Logger);
             _harmony = new Harmony(Guid);
             _harmony.PatchAll(Assembly.GetExecutingAssembly());
-            Log.LogInfo("Diamond HUD 1.1.5 loaded.");
+            Log.LogInfo($"Diamond HUD {Version} loaded.");
         }
 
         internal struct Combo
