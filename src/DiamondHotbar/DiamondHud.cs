@@ -1122,7 +1122,7 @@ namespace DiamondHotbar
             // true, and only on the left slot while a lit torch is pinned.
             public CanvasGroup Group;
             // Time.unscaledTime at which this slot last went empty; 0 = holds
-            // something. Drives the Empty Slot Hide Time setting.
+            // something. Drives the EmptySlotHideSeconds setting.
             public float EmptySince;
             // the spear pool this slot's incumbent stands for (count cloned off
             // the slot's amount text)
@@ -1136,11 +1136,11 @@ namespace DiamondHotbar
             public int ShownPool = -1;
             public int ShownQuality = -1;
 
-            // Background tint support (window tintable through Biome Tint)
+            // Background tint support (window tintable through BiomeTint)
             public Image Bkg;
             public Color BkgColor;
 
-            // Per-element highlight glow (tintable through Biome Tint)
+            // Per-element highlight glow (tintable through BiomeTint)
             public Image Highlight;
             public Color HighlightColor;
         }
