@@ -163,7 +163,7 @@ namespace DiamondHotbar
         }
 
         /// <summary>Grid order: row first, then column.</summary>
-        private static readonly System.Comparison<ItemDrop.ItemData> ByGridPos = (a, b) =>
+        private static readonly Comparison<ItemDrop.ItemData> ByGridPos = (a, b) =>
         {
             int ay = a.m_gridPos.y, by = b.m_gridPos.y;
             return ay == by ? a.m_gridPos.x.CompareTo(b.m_gridPos.x) : ay.CompareTo(by);
@@ -457,22 +457,22 @@ namespace DiamondHotbar
         }
 
         /// <summary>Hotbar-row shields, in grid order.</summary>
-        public static System.Collections.Generic.List<ItemDrop.ItemData>
+        public static List<ItemDrop.ItemData>
             CollectShields(Player player) => Gather(player, HotbarShieldTest);
 
-        public static System.Collections.Generic.List<ItemDrop.ItemData>
+        public static List<ItemDrop.ItemData>
             CollectTorches(Player player) => Gather(player, TorchTest);
 
-        public static System.Collections.Generic.List<ItemDrop.ItemData>
+        public static List<ItemDrop.ItemData>
             CollectAmmoFor(Player player, ItemDrop.ItemData weapon)
         {
             if (weapon == null)
-                return new System.Collections.Generic.List<ItemDrop.ItemData>();
+                return new List<ItemDrop.ItemData>();
             return Gather(player, it => IsAmmoFor(it, weapon));
         }
 
         /// <summary>Utility items that are not torches.</summary>
-        public static System.Collections.Generic.List<ItemDrop.ItemData>
+        public static List<ItemDrop.ItemData>
             CollectUtility(Player player) => Gather(player, BeltTest);
 
         public static ItemDrop.ItemData FindMegingjord(Player player)

@@ -144,8 +144,8 @@ public class DiamondController
         "JoyLTrigger", "JoyRTrigger", "JoyLStick", "JoyRStick", "JoyBack", "JoyMenu",
     };
     private static readonly string[] GearSlots = { "chest", "legs", "helmet", "utility", "shoulder", "trinket" };
-    private static readonly System.Func<ItemDrop.ItemData, bool> AnyWeaponTest = it => Categories.IsWeapon(it) && !Categories.IsBomb(it);
-    private static readonly System.Func<ItemDrop.ItemData, bool> PairableTest = PairableWeapon;
+    private static readonly Func<ItemDrop.ItemData, bool> AnyWeaponTest = it => Categories.IsWeapon(it) && !Categories.IsBomb(it);
+    private static readonly Func<ItemDrop.ItemData, bool> PairableTest = PairableWeapon;
     private static readonly Dir[] EquipSlots = { Dir.Up, Dir.Down, Dir.Left };
 
     public DiamondController(ManualLogSource log) => _log = log;
@@ -1147,7 +1147,7 @@ public class DiamondController
             && !Categories.IsBomb(it) && !Categories.IsOffHandWeapon(it) && AllowsShield(it);
     }
 
-    private static ItemDrop.ItemData FirstOnBar(Player player, System.Func<ItemDrop.ItemData, bool> want)
+    private static ItemDrop.ItemData FirstOnBar(Player player, Func<ItemDrop.ItemData, bool> want)
     {
         var inventory = player?.GetInventory();
         if (inventory == null) return null;

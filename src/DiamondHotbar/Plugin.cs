@@ -14,7 +14,7 @@ namespace DiamondHotbar
         public const string Guid = "modmaker.diamondhud";
         public const string Version = "1.1.5";
 
-        internal ManualLogSource Log => base.Logger;
+        internal ManualLogSource Log => Logger;
 
         internal static Plugin Instance;
         internal static ConfigEntry<bool> HideVanillaHotbar, SuppressVanillaHotbarUse, LogPrefabHierarchy;
